@@ -28,14 +28,16 @@ using System.Windows.Forms;
 
 internal class Launcher : Form {
   /// <summary>
-  /// Base for release.json and the numbered release parts.
+  /// Base for release.json and the numbered release parts. The BM_ORIGIN setting replaces it.
   /// </summary>
-  internal const string Origin = "https://battle-mounts.releases.example/";
+  internal static readonly string Origin = Environment.GetEnvironmentVariable("BM_ORIGIN") ??
+    "https://battle-mounts.releases.example/";
   /// <summary>
   /// The current mode name ("login", "register" or "recover") is appended to this to form the POST
-  /// endpoint.
+  /// endpoint. The BM_ACCOUNTS setting replaces it.
   /// </summary>
-  internal const string Accounts = "https://play.battle-mounts.example/v1/";
+  internal static readonly string Accounts = Environment.GetEnvironmentVariable("BM_ACCOUNTS") ??
+    "https://play.battle-mounts.example/v1/";
   /// <summary>
   /// Per-user root holding installed game-* folders and temporary fetch-* work folders.
   /// </summary>

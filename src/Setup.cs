@@ -22,6 +22,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using Microsoft.VisualBasic;
 using Microsoft.Win32;
 
 sealed class Setup:Form{
@@ -31,6 +32,8 @@ sealed class Setup:Form{
 	static readonly string Programs=Environment.GetFolderPath(Environment.SpecialFolder.Programs),
 	  Desktop=Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
 	  Installed=Path.Combine(Home,"Battle Mounts Launcher.exe");
+	// Base for the release download; the BM_DOWNLOADS setting replaces it.
+	static readonly string Downloads=Environment.GetEnvironmentVariable("BM_DOWNLOADS")??"https://game-downloads.example/";
 	static readonly Color navy=Color.FromArgb(8,24,50),gold=Color.FromArgb(255,204,50),mint=Color.FromArgb(72,242,207);
 	readonly CancellationTokenSource cancellation=new CancellationTokenSource();
 	bool busy,finished;
@@ -79,7 +82,7 @@ sealed class Setup:Form{
 	static void Shortcut(string folder,bool remove){
 		var path=Path.Combine(folder,Link);
 		if(remove&&!File.Exists(path))return;
-		dynamic shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+		dynamic shell=Interaction.CreateObject("WScript.Shell");
 		dynamic link=shell.CreateShortcut(path);
 		if(File.Exists(path)&&!string.Equals(link.TargetPath,Installed,StringComparison.OrdinalIgnoreCase))return;
 		if(remove){
@@ -146,7 +149,7 @@ sealed class Setup:Form{
 				// The tick count makes every request URL distinct, so an earlier cached copy of
 				// the manifest is not reused.
 				using(var response=await client.GetAsync(
-				  "https://game-downloads.example/release.json?setup="+DateTime.UtcNow.Ticks,token)){
+				  Downloads+"release.json?setup="+DateTime.UtcNow.Ticks,token)){
 					response.EnsureSuccessStatusCode();
 					var latest=Release.Parse(await response.Content.ReadAsStringAsync());
 					// A remote version older than the embedded one throws InvalidDataException,
@@ -157,7 +160,7 @@ sealed class Setup:Form{
 				}
 				using(var file=File.Create(source.zip)){
 					for(int i=0;i<source.r.parts.Length;i++){
-						using(var response=await client.GetAsync("https://game-downloads.example/releases/"+
+						using(var response=await client.GetAsync(Downloads+"releases/"+
 						  source.r.version+"/part-"+i+".bin",token)){
 							response.EnsureSuccessStatusCode();
 							var data=await response.Content.ReadAsByteArrayAsync();
@@ -405,10 +408,14 @@ sealed class Setup:Form{
 		ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
 		Application.EnableVisualStyles();
 		Application.SetCompatibleTextRenderingDefault(false);
-		// Only a single "--uninstall" argument triggers removal; any other arguments just return
-		// 0.
+		// Only a single "--uninstall" argument triggers removal, no arguments run the wizard and
+		// "--verify" or "--verify-live" return Verify's code; any other arguments just return 0.
 		if(args.Length==1&&args[0]=="--uninstall")
 		Uninstall();
+		else if(args.Length==0)
+		Application.Run(new Setup());
+		else if(args.Length==1&&(args[0]=="--verify"||args[0]=="--verify-live"))
+		return Verify(args[0]=="--verify-live").Result;
 		return 0;
 	}
 }
