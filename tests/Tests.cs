@@ -99,9 +99,8 @@ public class Tests {
 		if (task != null) Assert.True(task.Wait(60000), "timed out");
 	}
 
-	static object Do(Form form, string method, params object[] args) {
+	static void Do(Form form, string method, params object[] args) {
 		On(form, () => Call(form, form.GetType(), method, args));
-		return null;
 	}
 
 	static string Text(Form form, string field) {
@@ -166,6 +165,16 @@ public class Tests {
 		}
 	}
 
+	// Fills the fields of a mode, submits them and returns the notice.
+	static string Attempt(Form form, string mode, string name, string password, string third) {
+		Do(form, "ShowMode", mode);
+		Type(form, "username", name);
+		Type(form, "password", password);
+		Type(form, "third", third);
+		Do(form, "Authenticate");
+		return Text(form, "notice");
+	}
+
 	static string NewName() {
 		return "rider_" + Guid.NewGuid().ToString("N").Substring(0, 10);
 	}
@@ -219,15 +228,10 @@ public class Tests {
 	public void CreateAccountShowsTheRecoveryCodeAndReturnsToSignIn() {
 		string name = NewName();
 		Form form = Launch();
-		Do(form, "ShowMode", "register");
-		Type(form, "username", name);
-		Type(form, "password", "correct horse battery");
-		Type(form, "third", "correct horse battery");
 		Task<string> code = Confirm();
-		Do(form, "Authenticate");
+		Assert.Equal("Account ready. Sign in with your new password.", Attempt(form, "register", name, "correct horse battery", "correct horse battery"));
 		Assert.Matches(@"\A[A-Za-z0-9_-]{32}\z", code.Result);
 		Assert.Equal("login", Get(form, "mode"));
-		Assert.Equal("Account ready. Sign in with your new password.", Text(form, "notice"));
 		Assert.StartsWith("200", Post("login", name, "correct horse battery", ""));
 		Close(form);
 	}
@@ -237,15 +241,10 @@ public class Tests {
 		string name = NewName();
 		string first = Regex.Match(Post("register", name, "correct horse battery", ""), "\"recovery\":\"([^\"]+)\"").Groups[1].Value;
 		Form form = Launch();
-		Do(form, "ShowMode", "recover");
-		Type(form, "username", name);
-		Type(form, "password", "another long passphrase");
-		Type(form, "third", first);
 		Task<string> code = Confirm();
-		Do(form, "Authenticate");
+		Assert.Equal("Account ready. Sign in with your new password.", Attempt(form, "recover", name, "another long passphrase", first));
 		Assert.Matches(@"\A[A-Za-z0-9_-]{32}\z", code.Result);
 		Assert.NotEqual(first, code.Result);
-		Assert.Equal("Account ready. Sign in with your new password.", Text(form, "notice"));
 		Assert.StartsWith("200", Post("login", name, "another long passphrase", ""));
 		Close(form);
 	}
@@ -376,15 +375,6 @@ public class Tests {
 		} finally {
 			File.WriteAllBytes(part, good);
 		}
-	}
-
-	static string Attempt(Form form, string mode, string name, string password, string third) {
-		Do(form, "ShowMode", mode);
-		Type(form, "username", name);
-		Type(form, "password", password);
-		Type(form, "third", third);
-		Do(form, "Authenticate");
-		return Text(form, "notice");
 	}
 
 	[Fact]
