@@ -97,7 +97,7 @@ sealed class Setup:Form{
 	}
 	/// <summary>
 	/// The uninstall entry's UninstallString runs the remover copied into Home with "--uninstall",
-	/// which is the only argument Main acts on.
+	/// which is the only argument that makes Main remove the install.
 	/// </summary>
 	static void Register(Release r,bool desktop){
 		using(var key=Registry.CurrentUser.CreateSubKey(Key)){
