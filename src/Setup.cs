@@ -31,7 +31,7 @@ sealed class Setup:Form{
 	static readonly string Home=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Battle Mounts");
 	static readonly string Programs=Environment.GetFolderPath(Environment.SpecialFolder.Programs),
 	  Desktop=Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
-	  Installed=Path.Combine(Home,"Battle Mounts Launcher.exe");
+	  Installed=Path.Combine(Home,App);
 	// Base for the release download; the BM_DOWNLOADS setting replaces it.
 	static readonly string Downloads=Environment.GetEnvironmentVariable("BM_DOWNLOADS")??"https://game-downloads.example/";
 	static readonly Color navy=Color.FromArgb(8,24,50),gold=Color.FromArgb(255,204,50),mint=Color.FromArgb(72,242,207);
