@@ -476,7 +476,7 @@ internal class Launcher : Form {
     available = null;
     RefreshButtons();
     try {
-      await Task.Run((Action)FindLocal);
+      await Task.Run(FindLocal);
       string json = await net.GetStringAsync(Origin + "release.json?check=" + DateTime.UtcNow.Ticks);
       Release remote = Release.Parse(json);
       if (new Version(remote.version) >= new Version("0.27.0") &&

@@ -136,7 +136,7 @@ sealed class Setup:Form{
 		source.r=Release.Parse(Manifest());
 		source.companion=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
 		  "Battle-Mounts-"+source.r.version+".zip");
-		if(!live&&await Task.Run<bool>(source.CompanionMatches)){
+		if(!live&&await Task.Run(source.CompanionMatches)){
 			report("Using the verified local game ZIP",75);
 			source.zip=source.companion;
 		}else{
@@ -183,7 +183,7 @@ sealed class Setup:Form{
 		}
 		token.ThrowIfCancellationRequested();
 		report("Verifying and extracting game files…",91);
-		await Task.Run(new Action(source.ExtractZip));
+		await Task.Run(source.ExtractZip);
 		SaveResource("launcher",Path.Combine(source.stage,App));
 		SaveResource("remover",Path.Combine(source.stage,Removal));
 		token.ThrowIfCancellationRequested();
@@ -350,10 +350,10 @@ sealed class Setup:Form{
 	async Task Install(){
 		busy=true;action.Enabled=false;shortcut.Visible=false;progress.Visible=true;
 		heading.Text="Installing Battle Mounts";description.Text="Checking local files…";
-		string stage=null;Action<string,int> report=ShowProgress;
+		string stage=null;
 		try{
 			stage=NewStage(Home);
-			var r=await Stage(stage,report,cancellation.Token,false);
+			var r=await Stage(stage,ShowProgress,cancellation.Token,false);
 			back.Enabled=false;
 			Commit(r,stage,Home);Register(r,shortcut.Checked);
 			progress.Value=100;
